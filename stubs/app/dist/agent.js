@@ -9,8 +9,9 @@ try { token = fs.readFileSync(tokenFile, 'utf8').trim(); } catch (e) { }
 if (!token) fs.writeFileSync(tokenFile, token = require('crypto').randomBytes(16).toString('hex'));
 
 const server = http.createServer((req, res) => {
-  console.log(req.method + ' ' + req.url.split('?')[0]);
-  if (req.url.split('?')[0] === '/api/ping') {
+  const route = req.url.split('?')[0];
+  console.log(req.method + ' ' + route);
+  if (route === '/api/ping') {
     let body = '{"remote":"off"}';
     try { body = fs.readFileSync(path.join(home, 'ping.json'), 'utf8'); } catch (e) { }
     res.writeHead(200, { 'Content-Type': 'application/json' });
