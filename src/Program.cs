@@ -145,10 +145,10 @@ static class Program
     {
         string url = PanelUrl();
         if (url == null) return;
-        // /api/ping lives on the origin of the panel URL.
-        string api = url.Substring(0, url.IndexOf('/', 8)) + "/api/ping";
         try
         {
+            // /api/ping lives on the origin of the panel URL.
+            string api = url.Substring(0, url.IndexOf('/', 8)) + "/api/ping";
             using (var wc = new WebClient())
             {
                 string json = wc.DownloadString(api);
@@ -186,7 +186,7 @@ static class Program
         return e < 0 ? "" : json.Substring(i, e - i);
     }
 
-    static void OpenPanel() { string u = PanelUrl(); if (u != null) Process.Start(u); }
+    static void OpenPanel() { string u = PanelUrl(); if (!string.IsNullOrEmpty(u)) Process.Start(u); }
 
     static bool GetLogin()
     {

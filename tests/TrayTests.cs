@@ -62,6 +62,7 @@ public class TrayTests
     {
         var done = new TaskCompletionSource<T>();
         work.Add(() => { try { done.SetResult(f()); } catch (Exception e) { done.SetException(e); } });
+        Assert.True(Task.WaitAny(new Task[] { done.Task }, 20000) == 0, "the tray's loop has ended");
         return done.Task.GetAwaiter().GetResult();
     }
 
@@ -140,6 +141,13 @@ public class TrayTests
         Agent.Kill();
         Until(() => Log("agent stand-in").Length == starts + 1, 4, "restart after 1 s");
         Until(() => Item(0).Text.StartsWith("Remote access"), 10, "ping of the new agent");
+        // An empty or half-written panel URL neither opens a panel nor ends the tray.
+        string file = Path.Combine(home, "dashboard.url"), good = File.ReadAllText(file);
+        File.WriteAllText(file, "");
+        Ui(() => { Item(3).PerformClick(); return 0; });
+        File.WriteAllText(file, "http://127.0.0.1");
+        Until(() => Item(0).Text == "Not running", 10, "URL without a path");
+        File.WriteAllText(file, good);
     }
 
     [Fact]
