@@ -130,6 +130,7 @@ static class Program
             // on a full buffer.
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
+            if (child != null) child.Dispose();
             child = p;
         }
         catch (Exception e) { status.Text = "Could not start: " + e.Message; }
