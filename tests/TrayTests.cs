@@ -135,14 +135,15 @@ public class TrayTests
         var gone = new TcpListener(IPAddress.Loopback, 0);
         gone.Start();
         gone.Stop();
-        File.WriteAllText(Path.Combine(home, "dashboard.url"), "http://127.0.0.1:" + Port(gone) + "/?token=t");
+        string file = Path.Combine(home, "dashboard.url");
+        File.WriteAllText(file, "http://127.0.0.1:" + Port(gone) + "/?token=t");
         Until(() => Item(0).Text == "Not running", 10, "failed ping");
         int starts = Log("agent stand-in").Length;
         Agent.Kill();
         Until(() => Log("agent stand-in").Length == starts + 1, 4, "restart after 1 s");
         Until(() => Item(0).Text.StartsWith("Remote access"), 10, "ping of the new agent");
         // An empty or half-written panel URL neither opens a panel nor ends the tray.
-        string file = Path.Combine(home, "dashboard.url"), good = File.ReadAllText(file);
+        string good = File.ReadAllText(file);
         File.WriteAllText(file, "");
         Ui(() => { Item(3).PerformClick(); return 0; });
         File.WriteAllText(file, "http://127.0.0.1");
